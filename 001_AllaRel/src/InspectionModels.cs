@@ -1,0 +1,32 @@
+/*
+ * Immutable records that carry a scan's state from start to verdict. The report holds the chosen
+ * categories, the findings, the warnings and an optional analysis. Progress gives stage counts.
+ */
+using System.Collections.Generic;
+
+namespace AllaRel;
+
+public sealed record InspectionReport(
+    string Version,
+    string SessionId,
+    DateTimeOffset StartedUtc,
+    IReadOnlyList<string> SelectedCategories,
+    IReadOnlyList<Finding> Findings,
+    IReadOnlyList<string> Warnings,
+    bool Completed = false,
+    int OmittedRecords = 0,
+    AnalysisAssessment? Analysis = null);
+
+public sealed record ScanProgress(string Stage, int Completed, int Total, string Detail);
+
+public sealed record AnalysisAssessment(
+    string RuleVersion,
+    DateTimeOffset CreatedUtc,
+    string Verdict,
+    string Summary,
+    IReadOnlyList<AnalysisReason> Reasons,
+    IReadOnlyList<string> Limitations,
+    IReadOnlyList<string> Sources,
+    int RecordCount,
+    bool Complete,
+    IReadOnlyList<SteamProfile>? SteamProfiles = null);
