@@ -180,4 +180,4 @@ public static partial class ExecutionArtifactsCollector
 /// Groups size, count and time caps for a metadata walk. LookbackDays is nullable, and null means
 /// no lookback value is given.
 /// </summary>
-internal sealed record MetadataLimits(int MaxDepth, int MaxFiles, int MaxEntries, int MaxDirectories, TimeSpan MaxDuration, int? LookbackDays);
+internal sealed record MetadataLimits(int MaxDepth, int MaxFiles, int MaxEntries, int MaxDirectories, TimeSpan MaxDuration, int? LookbackDays = null);

@@ -17,7 +17,11 @@ public sealed record InspectionReport(
     int OmittedRecords = 0,
     AnalysisAssessment? Analysis = null);
 
-public sealed record ScanProgress(string Stage, int Completed, int Total, string Detail);
+public sealed record ScanProgress(string Stage, int Completed, int Total, string Detail)
+{
+    /// <summary>The step form: the stage text with its number among all steps.</summary>
+    public ScanProgress(int completed, int total, string stage) : this(stage, completed, total, "") { }
+}
 
 public sealed record AnalysisAssessment(
     string RuleVersion,
@@ -29,4 +33,8 @@ public sealed record AnalysisAssessment(
     IReadOnlyList<string> Sources,
     int RecordCount,
     bool Complete,
-    IReadOnlyList<SteamProfile>? SteamProfiles = null);
+    IReadOnlyList<SteamProfile>? SteamProfiles = null)
+{
+    /// <summary>Reasons at level "review" or "priority": the cases a moderator has to look at.</summary>
+    public int ReviewItemCount => Reasons.Count(r => r.Level is "review" or "priority");
+}

@@ -96,15 +96,15 @@ public static class ScanCoordinator
         // Collectors run one at a time in this order. The index is the progress step, not a
         // priority.
         await Collect("Процессы", 2, t => ProcessCollector.CollectAsync(t));
-        await Collect("Process Preload", 3, t => ProcessPreloadCollector.CollectAsync(t));
-        await Collect("Windows Prefetch", 4, t => PrefetchCollector.CollectAsync(t));
-        await Collect("Источники файлов", 5, t => FileSourceCollector.CollectAsync(t));
-        await Collect("System/Application Data", 6, t => AppDataCollector.CollectAsync(t));
+        await Collect("Process Preload", 3, t => GameModuleCollector.CollectAsync(t));
+        await Collect("Windows Prefetch", 4, t => ExecutionArtifactsCollector.CollectAsync(t));
+        await Collect("Источники файлов", 5, t => DeviceCollector.CollectAsync(t));
+        await Collect("System/Application Data", 6, t => RegistryCollector.CollectAsync(t));
         await Collect("Steam Downloads", 7, t => SteamDownloadsCollector.CollectAsync(t));
-        await Collect("Выбранный диск", 8, t => DriveCollector.CollectAsync(root, t));
+        await Collect("Выбранный диск", 8, async t => (await DriveFileCollector.CollectAsync(root, AllaRel.Reports.AnalysisRules.Default, progress, t).ConfigureAwait(true)).Result);
         await Collect("Корзина выбранных дисков", 9, t => RecycleBinCollector.CollectAsync(driveScan.Roots, t));
         await Collect("Журналы Windows", 10, t => EventJournalCollector.CollectAsync(t));
-        await Collect("История запусков", 11, t => LaunchForensicsCollector.CollectAsync(t));
+        await Collect("История запусков", 11, t => LaunchHistoryCollector.CollectAsync(t));
         // Steam accounts bypass Collect, so a failure here is not turned into a warning and ends
         // the scan.
         var steamCategory = "Steam";
@@ -132,7 +132,7 @@ public static class ScanCoordinator
         // to true.
         completed = true;
         report = new InspectionReport(Version, root, DateTimeOffset.Now,
-            categories, rows, warnings, completed, root.Length, null);
+            categories, rows, warnings, completed, 0, null);
         // Rules are loaded after the report exists, and cancellation during loading still discards
         // the scan.
         store = await AllaRel.Reports.AnalysisRuleStore.LoadAsync(
@@ -143,7 +143,7 @@ public static class ScanCoordinator
         var assessment = await Task.Run(AnalyzeCurrent).ConfigureAwait(true);
         AppLog.Info("scan finished with " + assessment.ReviewItemCount + " cases");
         progress.Report(new ScanProgress(12, 12, "Готово"));
-        return report.Value with { Analysis = assessment };
+        return report with { Analysis = assessment };
 
         // Called only after report and store have both been assigned.
         AnalysisAssessment AnalyzeCurrent() =>
@@ -160,9 +160,9 @@ public static class ScanCoordinator
     {
         var now = DateTimeOffset.UtcNow;
         var rows = new List<Finding> {
-            new("Процессы", "process", "cs2.exe", "Искусственный снимок для проверки интерфейса.", @"C:\Fixture\cs2.exe", timestamp: now),
+            new("Процессы", "process", "cs2.exe", "Искусственный снимок для проверки интерфейса.", @"C:\Fixture\cs2.exe", Timestamp: now),
             new("Steam", "steam-account", "Тестовый профиль", "Искусственная запись профиля.",
-                url: "https://steamcommunity.com/profiles/76561198000000001", timestamp: now),
+                Url: "https://steamcommunity.com/profiles/76561198000000001", Timestamp: now),
             new("Выбранный диск", "drive-summary", "Охват выбранного диска",
                 "Тестовые данные: 28 412 файлов, 1 240 папок. Реальный диск не проверялся.", @"C:\Fixture")
         };
@@ -172,13 +172,13 @@ public static class ScanCoordinator
         {
             rows.Add(new("Журналы Windows", "log-cleared", "Очистка журнала Security",
                 "Искусственный пример: Security, событие 1102. Очистка сама по себе не доказывает читы.",
-                timestamp: now.AddHours(-2)));
+                Timestamp: now.AddHours(-2)));
             rows.Add(new("История запусков", "process-start", "osiris.exe",
                 "Искусственный пример: запуск в известном сеансе CS2; файл сейчас недоступен.",
-                @"E:\Fixture\osiris.exe", timestamp: now.AddHours(-3)));
+                @"E:\Fixture\osiris.exe", Timestamp: now.AddHours(-3)));
             rows.Add(new("История браузеров", "browser-keyword", "Совпадение: cheat · example.test",
                 "Искусственный пример поиска по словарю. Сам запрос не доказывает загрузку или запуск.",
-                timestamp: now.AddDays(-1)));
+                Timestamp: now.AddDays(-1)));
         }
         var report = new InspectionReport(Version, "fixture-local-only", now, new[] { "Тестовые данные" }, rows,
             complete ? Array.Empty<string>() : new[] { "Тестовая проверка остановлена." }, complete, 0, null);

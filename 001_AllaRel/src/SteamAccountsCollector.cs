@@ -7,12 +7,17 @@
  */
 using System.Diagnostics.CodeAnalysis; using System.Globalization; using Microsoft.Win32;
 namespace AllaRel;public static partial class SteamAccountsCollector{private const string Category="Steam";private const long MaxLoginUsersBytes=2L<<20;private const int MaxUserdataDirectories=4096;
-public static Task<CollectionResult>CollectAsync(CancellationToken token)=>Task.Run(()=>{token.ThrowIfCancellationRequested();if(!OperatingSystem.IsWindows())return new CollectionResult(Category,[],["Сбор сведений Steam поддерживается только в Windows."]);var warnings=new List<string>();var roots=new List<string>();
+public static Task<CollectionResult>CollectAsync(CancellationToken token)=>Task.Run(()=>{token.ThrowIfCancellationRequested();if(!OperatingSystem.IsWindows())return new CollectionResult(Category,[],["Сбор сведений Steam поддерживается только в Windows."]);var warnings=new List<string>();
+return CollectFromInstallations(InstallRoots(warnings),token,warnings);},token);
+/// <summary>
+/// The Steam folders named by HKCU SteamPath and the two Program Files folders; SteamDownloadsCollector and DriveScanner look there too.
+/// </summary>
+internal static List<string>InstallRoots(List<string>warnings){var roots=new List<string>();
 // SteamPath is read without expanding environment variables. A missing key or a non-string value
 // adds no root, while an access error adds a warning instead of failing the collection.
 try{using RegistryKey? root=Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");if(root?.GetValue("SteamPath",null,RegistryValueOptions.DoNotExpandEnvironmentNames)is string path)roots.Add(path);}catch(Exception ex)when(ex is UnauthorizedAccessException or System.Security.SecurityException or IOException){warnings.Add("Не удалось прочитать путь установки Steam из HKCU.");}
 var pf=new[]{Environment.SpecialFolder.ProgramFilesX86,Environment.SpecialFolder.ProgramFiles};for(int i=0;i<pf.Length;i++){string value=Environment.GetFolderPath(pf[i]);if(!string.IsNullOrWhiteSpace(value))roots.Add(Path.Combine(value,Category));}
-return CollectFromInstallations(roots,token,warnings);},token);
+return roots;}
 private sealed class AccountTrace{private readonly SortedSet<string>sources=new(StringComparer.Ordinal);public AccountTrace(ulong steamId64){SteamId64=steamId64;}public ulong SteamId64{get;}public DateTimeOffset?LastSeen{get;private set;}private string?PersonaName{get;set;}private bool?MostRecent{get;set;}private string?PreferredPath{get;set;}
 public void AddLogin(SteamLoginAccount account,string path){
 // This is true only when the record's timestamp is strictly newer than the best one seen so far.
@@ -31,7 +36,7 @@ public void AddUserdata(string path,string accountId){PreferredPath??=path;sourc
 public Finding ToFinding(){string id=SteamId64.ToString(CultureInfo.InvariantCulture);string recent=MostRecent is {} value?(value?"1":"0"):"не указан";string last=LastSeen?.ToString("u",CultureInfo.InvariantCulture)??"не указано";
 return new Finding(Category,"steam-account",PersonaName is null?"Steam "+id:"Steam: "+PersonaName,$"SteamID64: {id}. Источники: {string.Join("; ",sources)}. MostRecent: {recent} (флаг файла, не подтверждение текущего входа). Последнее время из Timestamp: {last}. Сведения информационные, это не признак читов.",PreferredPath,"https://steamcommunity.com/profiles/"+id,LastSeen,"info",null,null);}
 }private static AccountTrace GetTrace(Dictionary<ulong,AccountTrace>accounts,ulong id){if(!accounts.TryGetValue(id,out var trace))accounts[id]=trace=new AccountTrace(id);return trace;}private static bool IsFileAccessError(Exception ex)=>ex is IOException or UnauthorizedAccessException or System.Security.SecurityException;
-private static bool IsLocalUnlinkedPath(string path){string? root=Path.GetPathRoot(path);if(string.IsNullOrEmpty(root)||root.StartsWith("\\\\",StringComparison.Ordinal)||new DriveInfo(root).DriveType==DriveType.Network)return false;
+internal static bool IsLocalUnlinkedPath(string path){string? root=Path.GetPathRoot(path);if(string.IsNullOrEmpty(root)||root.StartsWith("\\\\",StringComparison.Ordinal)||new DriveInfo(root).DriveType==DriveType.Network)return false;
 // The path and then each parent are pushed in turn, which leaves the root on top, so the loop
 // below checks components from the drive downward.
 var ancestors=new Stack<string>();for(string? current=path;!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current))ancestors.Push(current);

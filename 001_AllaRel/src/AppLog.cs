@@ -1,0 +1,27 @@
+/*
+ * The checker's own log: one timestamped line per call, appended to a file in the user's local
+ * application-data folder. Writing it never fails a check.
+ */
+using System.Globalization;
+
+namespace AllaRel;
+
+internal static class AppLog
+{
+    private static readonly object Gate = new();
+
+    internal static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QUATERIX", "CheatChecker", "checker.log");
+
+    internal static void Info(string message)
+    {
+        try
+        {
+            lock (Gate)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                File.AppendAllText(FilePath, DateTimeOffset.Now.ToString("O", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
+            }
+        }
+        catch (Exception error) when (CollectorSupport.IsReadError(error)) { }
+    }
+}
