@@ -68,10 +68,11 @@ namespace AllaRel
             /// Control.defaultFont, Mono in its theme's default_font.</summary>
             public static void SetDefaultFont(Font font)
             {
-                const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-                if (typeof(Control).GetField("defaultFont", hidden) is { } field) { field.SetValue(null, font); return; }
-                var theme = typeof(Control).Assembly.GetType("System.Windows.Forms.ThemeEngine")?.GetProperty("Current", hidden)?.GetValue(null);
-                theme?.GetType().GetField("default_font", hidden)?.SetValue(theme, font);
+                const BindingFlags any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+                var forms = typeof(Control).Assembly;
+                if (typeof(Control).GetField("defaultFont", any) is { } field) { field.SetValue(null, font); return; }
+                var theme = forms.GetType("System.Windows.Forms.ThemeEngine")?.GetProperty("Current", any)?.GetValue(null);
+                forms.GetType("System.Windows.Forms.Theme")?.GetField("default_font", any)?.SetValue(theme, font);
             }
         }
 

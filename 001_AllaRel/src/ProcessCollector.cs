@@ -56,7 +56,8 @@ public static class ProcessCollector
         {
             using var process = Process.GetProcessById(pid);
             string? path = process.MainModule?.FileName;
-            if (!string.IsNullOrEmpty(path)) return path!;
+            // System processes report a bare name or nothing instead of a path.
+            if (!string.IsNullOrEmpty(path) && Path.IsPathFullyQualified(path!)) return path!;
             error = "путь к образу не сообщается";
         }
         catch (Exception exception) when (CollectorSupport.IsReadError(exception) || exception is InvalidOperationException)
