@@ -107,7 +107,11 @@ public static class InstallerCore {
     public static void Install(InstallSettings s, Stream zip, byte[] uninstaller) {
         InstallManifest previous = File.Exists(Path.Combine(s.Root, ManifestName)) ? ReadManifest(s) : null;
         var files = new List<OwnedFile>();
-        var directories = new List<string> { s.Root, s.StartMenu };
+        // Full paths, so a shortcut folder given relative (Mono has no Programs folder) is found again
+        // from the uninstaller's own working folder.
+        var directories = new List<string> { s.Root, Path.GetFullPath(s.StartMenu) };
+        if (!Directory.Exists(Path.GetDirectoryName(s.Root))) directories.Add(Path.GetDirectoryName(s.Root));
+        if (previous != null) directories.AddRange(previous.Directories);
         using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Read)) {
             // Every name is checked before anything is written: no entry may land outside the root.
             var entries = archive.Entries.Select(e => new { Entry = e, Relative = Relative(e.FullName) }).ToList();
@@ -123,7 +127,7 @@ public static class InstallerCore {
         // Owned files that the new payload no longer holds stay owned while the user leaves them unchanged.
         if (previous != null) files.AddRange(previous.Files.Where(old => !files.Exists(f => f.Path == old.Path) && Unchanged(s, old)));
         var shortcuts = new List<OwnedShortcut>();
-        foreach (string shortcut in s.ShortcutPaths) {
+        foreach (string shortcut in s.ShortcutPaths.Select(Path.GetFullPath)) {
             CheckUnlinked(shortcut);
             Directory.CreateDirectory(Path.GetDirectoryName(shortcut));
             File.WriteAllBytes(shortcut, ShellLink(s.AppPath));
