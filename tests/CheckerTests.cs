@@ -241,6 +241,17 @@ public sealed class CheckerTests : IDisposable
     }
 
     [Fact]
+    public void BrowserHistory_IsReadThroughSqlite_AndOnlyDictionaryMatchesAreKept()
+    {
+        // data/History: a Chromium history of 2026-12-01 with a search, a matching and a plain page and a download.
+        string history = Path.Combine(temp, "History");
+        File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CheckerTests).Assembly.Location)!, "data", "History"), history);
+        var result = BrowserCollector.CollectProfiles([new BrowserHistoryProfile("Chrome · профиль 1", history, false)], true, true, CancellationToken.None, new DateTimeOffset(2026, 12, 2, 0, 0, 0, TimeSpan.Zero));
+        Assert.Equal(["aimbot · example.test", "Neverlose · запись загрузки"], result.Findings.Select(f => f.Title).Distinct());
+        Assert.Equal(3, result.Findings.Count);
+    }
+
+    [Fact]
     public void EventRecords_MapToLaunchesAndCs2Sessions_WrongSourcesAreRejected()
     {
         const string security = "Microsoft-Windows-Security-Auditing";
