@@ -98,7 +98,8 @@ public static class DriveScanner
                 CollectorSupport.Warn(warnings, $"Steam ({CollectorSupport.Trim(path, 260)}): {CollectorSupport.Error(error)}.");
             }
         }
-        string summary = $"Дисков: {Math.Min(drives.Length, DeviceInventoryCollector.MaxDrives)}; для проверки доступно локальных и съёмных: {roots.Count}; не включены сетевые, оптические и неготовые: {Math.Min(drives.Length, DeviceInventoryCollector.MaxDrives) - roots.Count}."
+        int counted = Math.Min(drives.Length, DeviceInventoryCollector.MaxDrives);
+        string summary = $"Дисков: {counted}; для проверки доступно локальных и съёмных: {roots.Count}; не включены сетевые, оптические и неготовые: {counted - roots.Count}."
             + (drives.Length > DeviceInventoryCollector.MaxDrives ? $" Учтены первые {DeviceInventoryCollector.MaxDrives} дисков." : "")
             + $" Папок Steam: {steam.Count}." + (warnings.Count == 0 ? "" : " " + string.Join(" ", warnings));
         return new(roots, steam, summary);
