@@ -199,13 +199,26 @@ public sealed class CheckerTests : IDisposable
     }
 
     [Fact]
-    public void SteamAccounts_FromLoginUsersAndUserdata_OnePerAccount_InvalidIdsIgnored()
+    public void SteamAccounts_FromLoginUsersAndUserdata_OnePerAccount_InvalidIdsIgnored_AMalformedFileIsSkippedWithAWarning()
     {
         string steam = WriteSteam();
-        var result = SteamAccountsCollector.CollectFromInstallations([steam], CancellationToken.None, null);
-        Assert.Equal(["Steam 76561197960265783", "Steam: Первый"], result.Findings.Select(f => f.Title));
-        Assert.Contains("userdata/39734273", result.Findings[1].Detail);
+        string broken = Path.Combine(temp, "Broken");
+        Directory.CreateDirectory(Path.Combine(broken, "userdata", "77"));
+        Directory.CreateDirectory(Path.Combine(broken, "config"));
+        File.WriteAllText(Path.Combine(broken, "config", "loginusers.vdf"), "\"users\" { \"76561198000000001\" {");
+        var warnings = new List<string>();
+        var result = SteamAccountsCollector.CollectFromInstallations([steam, broken], CancellationToken.None, warnings);
+        Assert.Equal(["Steam 76561197960265783", "Steam 76561197960265805", "Steam: Первый"], result.Findings.Select(f => f.Title));
+        Assert.Contains("userdata/39734273", result.Findings[2].Detail);
         Assert.Equal("https://steamcommunity.com/profiles/76561197960265783", result.Findings[0].Url);
+        Assert.Contains("Steam: loginusers.vdf повреждён; пропущен.", warnings);
+        WithSteamPath(broken, () =>
+        {
+            var scan = DriveScanner.Enumerate(CancellationToken.None);
+            Assert.Equal("имя аккаунта не найдено", Assert.Single(scan.SteamInstallations, s => s.Path == broken).Username);
+            Assert.Contains("loginusers.vdf повреждён", scan.Summary);
+            return Task.CompletedTask;
+        }).GetAwaiter().GetResult();
     }
 
     /// <summary>A Steam folder: two logins (one with an invalid id) and userdata for the first and a second account.</summary>
@@ -218,26 +231,29 @@ public sealed class CheckerTests : IDisposable
         return steam;
     }
 
+    /// <summary>Runs a job with HKCU's Steam path pointed at a folder, as Steam itself records it, and restores it.</summary>
+    private static async Task WithSteamPath(string steam, Func<Task> job)
+    {
+        using var key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam");
+        object? previous = key.GetValue("SteamPath");
+        key.SetValue("SteamPath", steam);
+        try { await job(); }
+        finally { if (previous is null) key.DeleteValue("SteamPath", false); else key.SetValue("SteamPath", previous); }
+    }
+
     [Fact]
-    public async Task SteamPathInHkcu_IsFoundByTheDriveScanner_AndItsDownloadsAreListed()
+    public Task SteamPathInHkcu_IsFoundByTheDriveScanner_AndItsDownloadsAreListed()
     {
         string steam = WriteSteam();
         string download = Path.Combine(Directory.CreateDirectory(Path.Combine(steam, "steamapps", "downloading", "730")).FullName, "pak01.vpk");
         File.WriteAllText(download, "x");
-        using var key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam");
-        object? previous = key.GetValue("SteamPath");
-        key.SetValue("SteamPath", steam);
-        try
+        return WithSteamPath(steam, async () =>
         {
             var found = Assert.Single(DriveScanner.Enumerate(CancellationToken.None).SteamInstallations, s => s.Path == steam);
             Assert.Equal("Первый", found.Username);
             var downloads = await SteamDownloadsCollector.CollectAsync(CancellationToken.None);
             Assert.Contains(downloads.Findings, f => f.Category == "Steam Downloads" && f.Kind == "file-metadata" && f.Path == download);
-        }
-        finally
-        {
-            if (previous is null) key.DeleteValue("SteamPath", false); else key.SetValue("SteamPath", previous);
-        }
+        });
     }
 
     [Fact]

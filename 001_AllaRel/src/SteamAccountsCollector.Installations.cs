@@ -54,15 +54,18 @@ public static partial class SteamAccountsCollector
     /// <summary>
     /// The accounts of a loginusers.vdf file: "users", then one block per SteamID64 with
     /// PersonaName, MostRecent ("1"/"0") and Timestamp (Unix seconds). Keys that are not valid
-    /// SteamID64 values are skipped; a missing file has no accounts, and a malformed one throws
-    /// InvalidDataException.
+    /// SteamID64 values are skipped; a missing file has no accounts, and a malformed one has none
+    /// and a warning.
     /// </summary>
     internal static List<(ulong Id, SteamLoginAccount Account)> ReadLoginUsers(string file, List<string> warnings)
     {
         var accounts = new List<(ulong, SteamLoginAccount)>();
         if (!File.Exists(file)) return accounts;
         if (new FileInfo(file).Length > MaxLoginUsersBytes) { CollectorSupport.Warn(warnings, "Steam: loginusers.vdf больше 2 МиБ; пропущен."); return accounts; }
-        if (ParseKeyValues(File.ReadAllText(file, Encoding.UTF8)).TryGetValue("users", out object? users) && users is Dictionary<string, object> entries)
+        Dictionary<string, object> root;
+        try { root = ParseKeyValues(File.ReadAllText(file, Encoding.UTF8)); }
+        catch (InvalidDataException) { CollectorSupport.Warn(warnings, "Steam: loginusers.vdf повреждён; пропущен."); return accounts; }
+        if (root.TryGetValue("users", out object? users) && users is Dictionary<string, object> entries)
             foreach (var (key, value) in entries)
             {
                 if (value is not Dictionary<string, object> user || !SteamAccountId.TryParseProfileId(key, out ulong id)) continue;
