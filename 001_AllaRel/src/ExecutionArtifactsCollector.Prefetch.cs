@@ -33,7 +33,7 @@ public static partial class ExecutionArtifactsCollector
                 if (evidence.RunTimes.Count == 0) continue;
                 rows.Add(new("Следы запусков", "execution-artifact", evidence.Executable, $"Prefetch версии {evidence.Version}; времена запусков из файла (UTC): {string.Join(", ", evidence.RunTimes.Select(t => t.ToString("O")))}. Файл Prefetch: {Path.GetFileName(file)}. Длительность процесса, тип носителя в прошлом и пересечение с CS2 не установлены. Изменения/удаление файла после события не определяются.", file, null, evidence.RunTimes[0], "info"));
             }
-            catch (Exception ex) when (CollectorSupport.IsReadError(ex)) { rejected++; }
+            catch (Exception ex) when (CollectorSupport.IsReadError(ex) || ex is InvalidDataException) { rejected++; }
         }
         if (rejected > 0) warnings.Add($"Prefetch: нечитаемых или неподдерживаемых файлов: {rejected}; время из них не предполагается.");
     }
