@@ -1,6 +1,6 @@
 /*
- * The checker's own log: one timestamped line per call, appended to a file in the user's local
- * application-data folder. Writing it never fails a check.
+ * The checker's own log: one timestamped line per call, appended to a file in the user's temp
+ * folder, outside the install folder that the uninstaller removes. Writing it never fails a check.
  */
 using System.Globalization;
 
@@ -10,7 +10,7 @@ internal static class AppLog
 {
     private static readonly object Gate = new();
 
-    internal static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QUATERIX", "CheatChecker", "checker.log");
+    internal static string FilePath => Path.Combine(Path.GetTempPath(), "QUATERIX", "checker.log");
 
     internal static void Info(string message)
     {
