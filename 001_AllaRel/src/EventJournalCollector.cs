@@ -5,7 +5,6 @@
  * installations (System 7045) over the history window. The Eventing types exist only on Windows,
  * so they stay in the methods reached after the Windows check.
  */
-using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Security;
 
@@ -77,25 +76,17 @@ public static class EventJournalCollector
 
     private static void ReadServiceInstalls(List<Finding> rows, List<string> warnings, CancellationToken token)
     {
-        int count = 0;
-        Stopwatch clock = Stopwatch.StartNew();
         try
         {
-            using EventLogReader reader = new(new EventLogQuery("System", PathType.LogName, "*[System[Provider[@Name='Service Control Manager'] and EventID=7045 and TimeCreated[timediff(@SystemTime) <= " + (LaunchHistoryCollector.HistoryHours * 3_600_000L) + "]]]") { ReverseDirection = true });
-            using var cancellation = token.Register(reader.CancelReading);
-            while (count < MaxServiceEvents && clock.Elapsed.TotalSeconds < 10)
+            LaunchHistoryCollector.ReadRecentEvents("System", "Provider[@Name='Service Control Manager'] and EventID=7045", MaxServiceEvents, 10, token, record =>
             {
-                token.ThrowIfCancellationRequested();
-                using EventRecord? record = reader.ReadEvent(TimeSpan.FromMilliseconds(250));
-                if (record is null) break;
-                count++;
-                if (record.Id != 7045 || record.Properties.Count < 2 || record.TimeCreated is not { } created) continue;
+                if (record.Id != 7045 || record.Properties.Count < 2 || record.TimeCreated is not { } created) return;
                 string name = CollectorSupport.Trim(record.Properties[0].Value as string, 256), image = CollectorSupport.Trim(record.Properties[1].Value as string);
                 rows.Add(new("Журналы Windows", "service-install", name.Length == 0 ? "Служба без имени" : name,
                     $"Установлена служба или драйвер: {name}. Файл: {image}. Источник: System, Service Control Manager, событие 7045. Установка службы сама по себе не признак чита; файл мог быть удалён позже.",
                     image, null, new DateTimeOffset(created.ToUniversalTime())));
-            }
-            if (count >= MaxServiceEvents || clock.Elapsed.TotalSeconds >= 10) warnings.Add("Установки служб прочитаны не полностью: достигнут предел записей или времени.");
+            }, out bool cut);
+            if (cut) warnings.Add("Установки служб прочитаны не полностью: достигнут предел записей или времени.");
         }
         catch (Exception exception) when (exception is EventLogException or UnauthorizedAccessException or SecurityException or InvalidOperationException)
         {

@@ -13,31 +13,46 @@ namespace AllaRel;
 
 public static partial class LaunchHistoryCollector
 {
-    private static void ReadClearLog(string log, int eventId, List<Finding> result, List<ExecutionEvent> rows, List<string> warnings, CancellationToken token)
+    /// <summary>
+    /// Reads the events of a log that meet an XPath condition within the history window, newest
+    /// first, until a count or a time budget ends the reading or the token cancels it. Returns how
+    /// many were read; cut says whether a budget ended the reading.
+    /// </summary>
+    internal static int ReadRecentEvents(string log, string condition, int maximum, int seconds, CancellationToken token, Action<EventRecord> each, out bool cut)
     {
         int count = 0;
         Stopwatch clock = Stopwatch.StartNew();
+        using EventLogReader reader = new(new EventLogQuery(log, PathType.LogName, "*[System[" + condition + " and TimeCreated[timediff(@SystemTime) <= " + (HistoryHours * 3_600_000L) + "]]]") { ReverseDirection = true });
+        using var cancellation = token.Register(reader.CancelReading);
+        while (count < maximum && clock.Elapsed.TotalSeconds < seconds)
+        {
+            token.ThrowIfCancellationRequested();
+            using EventRecord? record = reader.ReadEvent(TimeSpan.FromMilliseconds(250));
+            if (record is null) break;
+            count++;
+            each(record);
+        }
+        cut = count >= maximum || clock.Elapsed.TotalSeconds >= seconds;
+        return count;
+    }
+
+    private static void ReadClearLog(string log, int eventId, List<Finding> result, List<ExecutionEvent> rows, List<string> warnings, CancellationToken token)
+    {
         try
         {
-            using EventLogReader reader = new(new EventLogQuery(log, PathType.LogName, "*[System[Provider[@Name='Microsoft-Windows-Eventlog'] and EventID=" + eventId + " and TimeCreated[timediff(@SystemTime) <= " + (HistoryHours * 3_600_000L) + "]]]") { ReverseDirection = true });
-            using var cancellation = token.Register(reader.CancelReading);
-            while (count < MaximumPerLog && clock.Elapsed.TotalSeconds < 10)
+            ReadRecentEvents(log, "Provider[@Name='Microsoft-Windows-Eventlog'] and EventID=" + eventId, MaximumPerLog, 10, token, record =>
             {
-                token.ThrowIfCancellationRequested();
-                using EventRecord? record = reader.ReadEvent(TimeSpan.FromMilliseconds(250));
-                if (record is null) break;
-                count++;
                 DateTimeOffset? time = record.TimeCreated is { } created ? new DateTimeOffset(created.ToUniversalTime()) : null;
                 // System 104 names the cleared channel in its third property; Security 1102 always
                 // means Security.
                 string? affected = record.Properties.Count > 2 ? record.Properties[2].Value as string : null;
                 Finding? cleared = FromClearEvent(log, record.ProviderName, record.Id, affected, time);
-                if (cleared is null) continue;
+                if (cleared is null) return;
                 result.Add(cleared);
                 // No start and exit may be paired across a cleared log, in either source.
                 foreach (string source in new[] { SecurityLog, SysmonLog }) rows.Add(new ExecutionEvent(source, eventId, false, 0, "", time!.Value, null, 0, false, true));
-            }
-            if (count >= MaximumPerLog || clock.Elapsed.TotalSeconds >= 10) warnings.Add($"События очистки журнала {log} прочитаны не полностью.");
+            }, out bool cut);
+            if (cut) warnings.Add($"События очистки журнала {log} прочитаны не полностью.");
         }
         catch (Exception exception) when (exception is EventLogException or UnauthorizedAccessException or SecurityException or InvalidOperationException)
         {
@@ -49,18 +64,10 @@ public static partial class LaunchHistoryCollector
     private static void ReadProcessLog(string log, List<ExecutionEvent> rows, List<string> warnings, CancellationToken token)
     {
         bool security = log == SecurityLog;
-        int count = 0;
-        Stopwatch clock = Stopwatch.StartNew();
         try
         {
-            using EventLogReader reader = new(new EventLogQuery(log, PathType.LogName, "*[System[(" + (security ? "EventID=4688 or EventID=4689" : "EventID=1 or EventID=5") + ") and TimeCreated[timediff(@SystemTime) <= " + (HistoryHours * 3_600_000L) + "]]]") { ReverseDirection = true });
-            using var cancellation = token.Register(reader.CancelReading);
-            while (count < MaximumPerLog && clock.Elapsed.TotalSeconds < 20)
+            int count = ReadRecentEvents(log, "(" + (security ? "EventID=4688 or EventID=4689" : "EventID=1 or EventID=5") + ")", MaximumPerLog, 20, token, record =>
             {
-                token.ThrowIfCancellationRequested();
-                using EventRecord? record = reader.ReadEvent(TimeSpan.FromMilliseconds(250));
-                if (record is null) break;
-                count++;
                 // Property positions of the image, the PID and, for Sysmon, the ProcessGuid.
                 (int image, int pid, int guid) = record.Id switch { 4688 => (5, 4, -1), 4689 => (6, 5, -1), _ => (4, 3, 2) };
                 IList<EventProperty> properties = record.Properties;
@@ -68,8 +75,8 @@ public static partial class LaunchHistoryCollector
                 object?[] values = [Value(image) as string, Value(pid), Convert.ToString(Value(guid), CultureInfo.InvariantCulture)];
                 DateTimeOffset? time = record.TimeCreated is { } created ? new DateTimeOffset(created.ToUniversalTime()) : null;
                 if (ParseEvent(log, record.ProviderName, record.Id, values, time, record.RecordId ?? 0) is { } parsed) rows.Add(parsed);
-            }
-            if (count >= MaximumPerLog || clock.Elapsed.TotalSeconds >= 20) warnings.Add($"Журнал {log}: прочитаны последние {count} событий запуска и завершения; более ранние не проверены.");
+            }, out bool cut);
+            if (cut) warnings.Add($"Журнал {log}: прочитаны последние {count} событий запуска и завершения; более ранние не проверены.");
         }
         catch (Exception exception) when (exception is EventLogException or UnauthorizedAccessException or SecurityException or InvalidOperationException)
         {
