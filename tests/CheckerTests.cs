@@ -25,7 +25,7 @@ public sealed class CheckerTests : IDisposable
     /// The one thread with a message loop that every window of the tests lives on: Mono's Windows
     /// Forms serves one such thread per process.
     /// </summary>
-    private static readonly Lazy<SynchronizationContext> Ui = new(() =>
+    internal static readonly Lazy<SynchronizationContext> Ui = new(() =>
     {
         SynchronizationContext? context = null;
         using var ready = new ManualResetEventSlim();
@@ -74,7 +74,12 @@ public sealed class CheckerTests : IDisposable
     {
         string root = DriveScanner.Enumerate(CancellationToken.None).Roots[0].Root;
         var steps = new List<ScanProgress>();
-        var report = await ScanCoordinator.RunAsync(root, new SynchronousProgress(steps), CancellationToken.None);
+        const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        using (var run = Registry.CurrentUser.CreateSubKey(Run)) run.SetValue("quaterix-test", "\"C:\\Tool\\a.exe\" -x");
+        InspectionReport report;
+        try { report = await ScanCoordinator.RunAsync(root, new SynchronousProgress(steps), CancellationToken.None); }
+        finally { using var run = Registry.CurrentUser.CreateSubKey(Run); run.DeleteValue("quaterix-test", false); }
+        Assert.Equal(@"C:\Tool\a.exe", Assert.Single(report.Findings, f => f.Kind == "autorun-metadata" && f.Title == "quaterix-test").Path);
         Assert.NotNull(report.Analysis);
         Assert.True(report.Completed);
         Assert.Equal(0, report.OmittedRecords);
@@ -163,13 +168,18 @@ public sealed class CheckerTests : IDisposable
     }
 
     [Fact]
-    public void Dictionary_ShippedFileLoads_AndMatchesAnAliasButNotAUserFolder()
+    public void Dictionary_ShippedFileLoads_AndMatchesAnAliasButNotAUserFolder_AndABadSchemaVersionKeepsIt()
     {
         CheatNameCatalog.ReloadLocal();
         Assert.Null(CheatNameCatalog.Warning);
         Assert.Equal("2026.12-local", CheatNameCatalog.Current.Version);
         Assert.Equal("Neverlose", CheatNameCatalog.Current.MatchPath(@"D:\Games\neverlose\loader.exe")?.Family);
         Assert.Null(CheatNameCatalog.Current.MatchPath(@"C:\Users\aimware\notes.txt"));
+        string local = Path.Combine(AppContext.BaseDirectory, "cheat-name-dictionary.json"), shipped = File.ReadAllText(local);
+        try { File.WriteAllText(local, shipped.Replace("\"SchemaVersion\": 1,", "\"SchemaVersion\": 1.5,")); CheatNameCatalog.ReloadLocal(); }
+        finally { File.WriteAllText(local, shipped); }
+        Assert.Equal("Словарь не принят; используется последняя корректная версия.", CheatNameCatalog.Warning);
+        Assert.Equal("2026.12-local", CheatNameCatalog.Current.Version);
     }
 
     [Fact]

@@ -301,7 +301,8 @@ public static class RegistryCollector
     {
         var findings = new List<Finding>(); var warnings = new List<string>();
         foreach (var root in new[] { Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryHive.LocalMachine })
-        foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
+        // The current user's SOFTWARE key is shared by both views, so it is read through one.
+        foreach (var view in root == Microsoft.Win32.RegistryHive.CurrentUser ? new[] { Microsoft.Win32.RegistryView.Registry64 } : new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
         {
             token.ThrowIfCancellationRequested();
             try
@@ -336,8 +337,8 @@ public static class RegistryCollector
             catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
             { warnings.Add($"Реестр {root}/{view}: доступ к части данных ограничен."); }
         }
-        // Distinct drops repeats, such as an entry reached through both views, relying on
-        // Finding's equality.
+        // Distinct drops repeats, such as an uninstall entry reached through both machine views,
+        // relying on Finding's equality.
         return new CollectionResult("Реестр", findings.Distinct().ToList(), warnings);
     }, token);
 }

@@ -54,8 +54,9 @@ public sealed class CheatNameCatalog{
   if(text.Length>262144)throw new InvalidDataException("Dictionary size");
   using var document=JsonDocument.Parse(text,new JsonDocumentOptions{AllowTrailingCommas=true,CommentHandling=JsonCommentHandling.Skip});
   var root=document.RootElement;
-  // A missing property throws KeyNotFoundException and a non-numeric value throws
-  // InvalidOperationException; ReloadLocal catches both.
+  // A missing property throws KeyNotFoundException, a non-numeric value throws
+  // InvalidOperationException and a fractional or out-of-range one FormatException; ReloadLocal
+  // catches all three.
   if(root.GetProperty("SchemaVersion").GetInt32()!=1)throw new InvalidDataException();
   var entries=JsonSerializer.Deserialize<CheatNameEntry[]>(root.GetProperty("Entries"))??throw new InvalidDataException();
   // Any single bad entry rejects the whole dictionary. The rules are 1–500 entries, a non-blank
@@ -69,7 +70,7 @@ public sealed class CheatNameCatalog{
  /// The file is read from the executable's folder and its byte size is checked before reading. On a
  /// missing file or any listed failure, Current is left as it was and only Warning changes.
  /// </summary>
- public static void ReloadLocal(){try{var p=Path.Combine(AppContext.BaseDirectory,"cheat-name-dictionary.json");if(!File.Exists(p)){Warning="Внешний словарь отсутствует; используется встроенный.";return;}if(new FileInfo(p).Length>262144)throw new InvalidDataException();Current=Parse(File.ReadAllText(p));Warning=null;}catch(Exception ex)when(ex is IOException or InvalidDataException or JsonException or ArgumentException or InvalidOperationException or KeyNotFoundException or UnauthorizedAccessException){Warning="Словарь не принят; используется последняя корректная версия.";}}
+ public static void ReloadLocal(){try{var p=Path.Combine(AppContext.BaseDirectory,"cheat-name-dictionary.json");if(!File.Exists(p)){Warning="Внешний словарь отсутствует; используется встроенный.";return;}if(new FileInfo(p).Length>262144)throw new InvalidDataException();Current=Parse(File.ReadAllText(p));Warning=null;}catch(Exception ex)when(ex is IOException or InvalidDataException or JsonException or ArgumentException or InvalidOperationException or KeyNotFoundException or FormatException or UnauthorizedAccessException){Warning="Словарь не принят; используется последняя корректная версия.";}}
  /// <summary>
  /// Blank text yields null. Longer text is cut to 4096 characters before folding, and the first
  /// pattern that matches decides the result.
