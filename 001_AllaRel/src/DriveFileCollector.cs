@@ -138,7 +138,7 @@ public static class DriveFileCollector
                             }
                         }
                         catch(Exception ex) when(CollectorSupport.IsReadError(ex) || ex is InvalidOperationException){denied++;}
-                        finally{if(clock.ElapsedMilliseconds>=nextProgress){progress?.Report(new("Поиск на диске",6,8,$"Просмотрено файлов: {files:N0}; совпадений имён: {matches:N0}; хешей: {hashes:N0}"));nextProgress=clock.ElapsedMilliseconds+500;}}
+                        finally{if(clock.ElapsedMilliseconds>=nextProgress){progress?.Report(new("Поиск на диске",8,14,$"Просмотрено файлов: {files:N0}; совпадений имён: {matches:N0}; хешей: {hashes:N0}"));nextProgress=clock.ElapsedMilliseconds+500;}}
                     }
                 }
                 catch(Exception ex) when(CollectorSupport.IsReadError(ex) || ex is InvalidOperationException){denied++;}

@@ -30,7 +30,7 @@ public static class ScanCoordinator
         var rows = new List<Finding>();
         var warnings = new List<string>();
         var completed = false;
-        HashSet<string>? accountIds = null;
+        HashSet<string> accountIds = [];
         InspectionReport? report = null;
         AllaRel.Reports.AnalysisRuleStore? store = null;
         // Records the category, reports progress, awaits the collector and merges its output. Only
@@ -38,12 +38,12 @@ public static class ScanCoordinator
         // exception, cancellation included, leaves RunCoreAsync and no report is produced.
         async Task Collect(string name, int index, Func<CancellationToken, Task<CollectionResult>> collect)
         {
-            categories.Add(name); progress.Report(new ScanProgress(index, 12, name));
+            categories.Add(name); progress.Report(new ScanProgress(index, 14, name));
             try
             {
                 var result = await collect(token).ConfigureAwait(true);
                 foreach (var finding in result.Findings)
-                    if (finding.Kind != "steam-account" || finding.Url == null || accountIds!.Add(finding.Url))
+                    if (finding.Kind != "steam-account" || finding.Url == null || accountIds.Add(finding.Url))
                         rows.Add(finding);
                 warnings.AddRange(result.Warnings);
             }
@@ -62,7 +62,7 @@ public static class ScanCoordinator
             AppLog.Info("fixture scan finished with " + fixtureAssessment.ReviewItemCount + " cases");
             return fixtureReport with { Analysis = fixtureAssessment };
         }
-        progress.Report(new ScanProgress(0, 13, "Обнаружение дисков и Steam"));
+        progress.Report(new ScanProgress(0, 14, "Обнаружение дисков и Steam"));
         foreach (var drive in DeviceInventoryCollector.Collect(token))
             rows.Add(new Finding("Диск", "drive-device", drive.Letter + " · " + drive.Label, drive.Device + " · " + drive.Kind + " · " + drive.Format + " · " + drive.FreeSpace + " свободно", drive.Root, null, null, "info", null, null));
         // This enumeration is reused later: its Steam installations feed the accounts step, and
@@ -90,9 +90,9 @@ public static class ScanCoordinator
         // Ready, or any list of more records, incomplete or degraded sources is non-empty, the
         // text ends with "Полнота журнала не подтверждена". Severity is "warning" only for
         // Blocked.
-        scopeRows.Add(new Finding("Журналы Windows", "event-log-coverage", "Проверенные области журнала", "Проверено: " + (journalCoverage.ExaminedLogs.Count == 0 ? "нет доступного источника" : string.Join(", ", journalCoverage.ExaminedLogs)) + ". Для указанных журналов: " + journalCoverage.Status + (journalCoverage.DroppedLogs.Count == 0 ? "." : ". Не удалось ознакомиться с: " + string.Join(", ", journalCoverage.DroppedLogs) + ".") + (journalCoverage.DegradedSources.Count == 0 ? "" : " Резервный порядок из машинной конфигурации для: " + string.Join(", ", journalCoverage.DegradedSources) + ".") + (journalCoverage.IncompleteSources.Count == 0 ? "" : " Описание событий применено неполно для: " + string.Join(", ", journalCoverage.IncompleteSources) + ".") + (journalCoverage.Ready && journalCoverage.MoreRecordsAvailable.Count == 0 && journalCoverage.IncompleteSources.Count == 0 && journalCoverage.DegradedSources.Count == 0 ? "" : ". Полнота журнала не подтверждена") + ".", null, null, null, journalCoverage.Status == EventJournalCoverageStatus.Blocked ? "warning" : "info", null, null));
+        scopeRows.Add(new Finding("Журналы Windows", "event-log-coverage", "Проверенные области журнала", "Проверено: " + (journalCoverage.ExaminedLogs.Count == 0 ? "нет доступного источника" : string.Join(", ", journalCoverage.ExaminedLogs)) + ". Для указанных журналов: " + journalCoverage.Status + (journalCoverage.DroppedLogs.Count == 0 ? "." : ". Не удалось ознакомиться с: " + string.Join(", ", journalCoverage.DroppedLogs) + ".") + (journalCoverage.DegradedSources.Count == 0 ? "" : " Резервный порядок из машинной конфигурации для: " + string.Join(", ", journalCoverage.DegradedSources) + ".") + (journalCoverage.IncompleteSources.Count == 0 ? "" : " Описание событий применено неполно для: " + string.Join(", ", journalCoverage.IncompleteSources) + ".") + (journalCoverage.Ready && journalCoverage.MoreRecordsAvailable.Count == 0 && journalCoverage.IncompleteSources.Count == 0 && journalCoverage.DegradedSources.Count == 0 ? "" : " Полнота журнала не подтверждена") + ".", null, null, null, journalCoverage.Status == EventJournalCoverageStatus.Blocked ? "warning" : "info", null, null));
         rows.AddRange(scopeRows);
-        progress.Report(new ScanProgress(1, 13, scopeRows.Count + " строк о выбранном диске и журналах"));
+        progress.Report(new ScanProgress(1, 14, scopeRows.Count + " строк о выбранном диске и журналах"));
         // Collectors run one at a time in this order. The index is the progress step, not a
         // priority.
         await Collect("Процессы", 2, t => ProcessCollector.CollectAsync(t));
@@ -109,7 +109,7 @@ public static class ScanCoordinator
         // the scan.
         var steamCategory = "Steam";
         categories.Add(steamCategory);
-        progress.Report(new ScanProgress(11, 12, steamCategory));
+        progress.Report(new ScanProgress(12, 14, steamCategory));
         var steamResult = await Task.Run(() =>
             SteamAccountsCollector.CollectFromInstallations(
                 driveScan.SteamInstallations, token, null)).ConfigureAwait(true);
@@ -127,7 +127,7 @@ public static class ScanCoordinator
                 rows.Add(finding);
         }
         warnings.AddRange(steamResult.Warnings);
-        await Collect("История браузеров", 12, t => BrowserCollector.CollectAsync(t));
+        await Collect("История браузеров", 13, t => BrowserCollector.CollectAsync(t));
         // Reached only when no step has thrown, so a returned live report always has completed set
         // to true.
         completed = true;
@@ -142,7 +142,7 @@ public static class ScanCoordinator
         // store captured above.
         var assessment = await Task.Run(AnalyzeCurrent).ConfigureAwait(true);
         AppLog.Info("scan finished with " + assessment.ReviewItemCount + " cases");
-        progress.Report(new ScanProgress(12, 12, "Готово"));
+        progress.Report(new ScanProgress(14, 14, "Готово"));
         return report with { Analysis = assessment };
 
         // Called only after report and store have both been assigned.

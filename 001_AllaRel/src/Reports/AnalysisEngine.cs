@@ -193,9 +193,10 @@ public static class AnalysisEngine
                 "Само по себе не свидетельствует об использовании читов.", "Возможны семейный ПК, старые аккаунты и обычная смена аккаунта.", "Не использовать число аккаунтов как основание для бана."));
         if (findings.Any(f => f.SignatureStatus == "unverified"))
             Add(new("neutral-signature", "neutral", "Неподтверждённая подпись — не диагноз", "Есть выбранные файлы без подтверждённого доверия Windows.", "Проверка доверия сообщает о подписи, а не о назначении программы; сетевой отзыв сертификата не проверялся.", "Самописные и открытые программы часто не подписаны; действующая подпись также не гарантирует безопасность.", "Сопоставить точный хеш, происхождение файла и игровой контекст."));
-        // At most 80 report warnings are kept after summarising, so the added coverage warnings
-        // always fit.
-        warnings.AddRange(SummarizeWarnings(report.Warnings).Take(80));
+        // At most 80 report warnings are kept after summarising, the access-denied count that
+        // comes last among them, so the added coverage warnings always fit.
+        var summarized = SummarizeWarnings(report.Warnings);
+        warnings.AddRange(summarized.Length > 80 && report.Warnings.Any(IsDenied) ? summarized.Take(79).Append(summarized[^1]) : summarized.Take(80));
         if (!report.Completed) warnings.Add("Сбор не завершён. Частичная проверка не позволяет делать вывод об отсутствии признаков.");
         if (report.OmittedRecords > 0) warnings.Add($"Из анализа исключено записей: {report.OmittedRecords} (удаление или фильтр). Вывод относится только к оставшимся записям.");
         if (!findings.Any(f => f.Kind == "process")) warnings.Add("Нет снимка активных процессов.");
