@@ -62,6 +62,16 @@ public sealed class InstallerTests : IDisposable
         Assert.EndsWith("// изменено пользователем\n", File.ReadAllText(rules));
         Assert.Equal("отчёт", File.ReadAllText(Path.Combine(Root, "report.html")));
         Assert.DoesNotContain("\"Path\":\"analysis-rules.json\"", File.ReadAllText(Path.Combine(Root, ".quaterix-install-manifest.json")));
+
+        // Отмена, and Escape through it, close the consent window without installing.
+        var closed = new TaskCompletionSource<bool>();
+        CheckerTests.Ui.Value.Post(_ =>
+        {
+            var form = new DalsaNo.SetupForm(DalsaNo.InstallSettings.Create(null), () => closed.TrySetResult(false));
+            form.Shown += (_, _) => { form.CancelButton.PerformClick(); closed.TrySetResult(form.IsDisposed); form.Dispose(); };
+            form.Show();
+        }, null);
+        Assert.True(closed.Task.GetAwaiter().GetResult());
     }
 
     [Fact]

@@ -80,6 +80,9 @@ namespace DalsaNo {
                 consent.Text = "Разрешаю заменить установленный чекер новой версией, сохранив отчёты и настройки."; button.Text = "Обновить";
             }
             consent.CheckedChanged += delegate { button.Enabled = consent.Checked; };
+            // The window runs through Application.Run, not as a dialog, so its DialogResult alone
+            // would not close it.
+            cancel.Click += delegate { Close(); };
             // On failure, only the cancel button and the close box are re-enabled, while consent
             // and the install button stay disabled, so the install cannot be retried from this
             // window.
