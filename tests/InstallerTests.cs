@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>The setup program and the uninstaller run as a user runs them, in their guarded test mode.</summary>
+/// <summary>The setup program and the uninstaller run as a user runs them, in their guarded test mode; the setup's consent window in process.</summary>
 public sealed class InstallerTests : IDisposable
 {
     private const string FixtureBase = @"C:\CS2Server\source\AllaRel\Installer\TestFixtures";
