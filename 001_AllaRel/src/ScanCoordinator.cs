@@ -113,13 +113,8 @@ public static class ScanCoordinator
         var steamResult = await Task.Run(() =>
             SteamAccountsCollector.CollectFromInstallations(
                 driveScan.SteamInstallations, token, null)).ConfigureAwait(true);
-        // Seeded from steam-account rows that are already in the list, so an account found earlier
-        // is not added twice. The browser step then reuses this set through Collect.
-        accountIds = [];
-        foreach (var finding in rows.Where(row => row.Kind == "steam-account"
-            && row.Url != null))
-            accountIds.Add(finding.Url!);
-        // Uses the same keep rule as Collect. HashSet.Add returns false for a Url already seen.
+        // Uses the same keep rule and set as Collect, so an account found earlier is not added
+        // twice. HashSet.Add returns false for a Url already seen.
         foreach (var finding in steamResult.Findings)
         {
             if (finding.Kind != "steam-account" || finding.Url == null
