@@ -11,7 +11,7 @@ public sealed class InstallerTests : IDisposable
     private const string FixtureBase = @"C:\CS2Server\source\AllaRel\Installer\TestFixtures";
     private const string Shortcut = "Читчекер anticheat.example.lnk";
     private static readonly string Build = Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location)!;
-    private static readonly string Setup = Path.GetFullPath(Path.Combine(Build, "..", "..", "..", "..", "002_DalsaNo", "bin", Path.GetFileName(Path.GetDirectoryName(Build))!, "net48", "QUATERIX-Checker-Setup.exe"));
+    private static readonly string Setup = Path.GetFullPath(Path.Combine(Build, "..", "..", "..", "..", "DalsaNo", "Setup", "bin", Path.GetFileName(Path.GetDirectoryName(Build))!, "net48", "QUATERIX-Checker-Setup.exe"));
     /// <summary>The working directory: under Mono the fixture base is one folder name below it.</summary>
     private readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quaterix-installer-" + Guid.NewGuid().ToString("N"))).FullName;
 
