@@ -85,7 +85,7 @@ public static class DriveFileCollector
                             files++;FileInfo file;string? original=null,product=null;int findingIndex=-1;
                             // A loginusers.vdf inside a folder named config records that folder's
                             // parent as a Steam root, up to 64 distinct paths.
-                            if(entry.Name.Equals("loginusers.vdf",StringComparison.OrdinalIgnoreCase) && (entry.DirectoryNameSafe()?.Name.Equals("config",StringComparison.OrdinalIgnoreCase) ?? false) && entry.DirectoryNameSafe()?.Parent?.FullName is {} steamRoot && steam.Count<64)steam.Add(steamRoot);
+                            if(entry.Name.Equals("loginusers.vdf",StringComparison.OrdinalIgnoreCase) && (entry.ContainingDirectory()?.Name.Equals("config",StringComparison.OrdinalIgnoreCase) ?? false) && entry.ContainingDirectory()?.Parent?.FullName is {} steamRoot && steam.Count<64)steam.Add(steamRoot);
                             var ext=Path.GetExtension(entry.Name).ToLowerInvariant();
                             // Other extensions count toward files but get no matching at all.
                             if(ext is not (".exe" or ".dll" or ".sys" or ".zip" or ".rar" or ".7z" or ".lua" or ".cfg")) continue;
@@ -110,7 +110,7 @@ public static class DriveFileCollector
                             // Between 64 and 512 MiB only the version resources are skipped;
                             // hashing still runs.
                             if(file.Length>64L*1024*1024)largeMetadata++;
-                            using var unusedReadProbe=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.Read);
+                            using var guard=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.Read);
                             if(ext is ".exe" or ".dll" or ".sys" && file.Length<=64L*1024*1024)
                             {
                                 // Once the metadata cap is reached, remaining programs are checked
@@ -167,5 +167,5 @@ public static class DriveFileCollector
     /// <summary>
     /// Yields the containing folder only for files; folders and other entries give null.
     /// </summary>
-    private static DirectoryInfo? DirectoryNameSafe(this FileSystemInfo entry)=>entry as FileInfo is {} file?file.Directory:null;
+    private static DirectoryInfo? ContainingDirectory(this FileSystemInfo entry)=>entry as FileInfo is {} file?file.Directory:null;
 }

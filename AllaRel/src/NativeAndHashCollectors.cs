@@ -187,8 +187,8 @@ public static class BrowserKeywordCatalog
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         var bounded = text.Length > 4096 ? text[..4096] : text;
-        var same = AllaRel.Reports.CheatNameCatalog.Current.Match(bounded, field);
-        if (same is not null) return new BrowserKeywordMatch(same.Family, field, true);
+        var named = AllaRel.Reports.CheatNameCatalog.Current.Match(bounded, field);
+        if (named is not null) return new BrowserKeywordMatch(named.Family, field, true);
         // The named catalog sees the raw text. The generic checks see it after NFKC folding of
         // compatibility letters such as full-width forms, with benign phrases replaced by a space
         // so word boundaries remain.

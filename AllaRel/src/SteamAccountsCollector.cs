@@ -22,8 +22,8 @@ private sealed class AccountTrace{private readonly SortedSet<string>sources=new(
 public void AddLogin(SteamLoginAccount account,string path){
 // This is true only when the record's timestamp is strictly newer than the best one seen so far.
 // An equal or missing time keeps the earlier name.
-bool has=account.LastSeen.HasValue&&(!LastSeen.HasValue||account.LastSeen.Value>LastSeen.Value);
-if(!string.IsNullOrEmpty(account.PersonaName)&&(PersonaName is null||has))PersonaName=account.PersonaName;if(has)LastSeen=account.LastSeen;
+bool newer=account.LastSeen.HasValue&&(!LastSeen.HasValue||account.LastSeen.Value>LastSeen.Value);
+if(!string.IsNullOrEmpty(account.PersonaName)&&(PersonaName is null||newer))PersonaName=account.PersonaName;if(newer)LastSeen=account.LastSeen;
 // Once any record flags the account as most recent, the flag stays true, and a later false never
 // clears it.
 if(account.MostRecent is {} recent)MostRecent=MostRecent==true||recent;

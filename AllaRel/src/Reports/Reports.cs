@@ -44,10 +44,10 @@ public sealed class CheatNameCatalog{
  /// non-digit becomes a space, so "ＡＩＭ-Bot.exe" folds to "aim bot exe".
  /// </summary>
  private static string Fold(string s)=>new string(s.Normalize(NormalizationForm.FormKC).ToLowerInvariant().Select(c=>char.IsLetterOrDigit(c)?c:' ').ToArray());
- private static CheatNameCatalog Builtin(){using var aux=typeof(CheatNameCatalog).Assembly.GetManifestResourceStream("Quaterix.CheatNameDictionary");
+ private static CheatNameCatalog Builtin(){using var resource=typeof(CheatNameCatalog).Assembly.GetManifestResourceStream("Quaterix.CheatNameDictionary");
   // With no embedded resource, a one-entry catalog with version "fallback" is used instead.
-  if(aux==null) return new CheatNameCatalog("fallback",new[]{new CheatNameEntry("Osiris",new[]{"osiris"},"https://github.com/osiris-author/Osiris","cs2")});
-  using var reader=new StreamReader(aux);return Parse(reader.ReadToEnd());
+  if(resource==null) return new CheatNameCatalog("fallback",new[]{new CheatNameEntry("Osiris",new[]{"osiris"},"https://github.com/osiris-author/Osiris","cs2")});
+  using var reader=new StreamReader(resource);return Parse(reader.ReadToEnd());
  }
  public static CheatNameCatalog Parse(string text){
   // Limits input to 262,144 characters before any JSON work.

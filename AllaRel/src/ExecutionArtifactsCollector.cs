@@ -127,14 +127,14 @@ public static partial class ExecutionArtifactsCollector
         if (sid is null) { warnings.Add("BAM: текущий пользователь не определён."); return; }
         // Both roots are tried. If both exist for the SID, their values are all added, so the same
         // path can appear twice.
-        foreach (var roots in new[] { @"SYSTEM\CurrentControlSet\Services\bam\State\UserSettings\", @"SYSTEM\CurrentControlSet\Services\bam\UserSettings\" })
+        foreach (var root in new[] { @"SYSTEM\CurrentControlSet\Services\bam\State\UserSettings\", @"SYSTEM\CurrentControlSet\Services\bam\UserSettings\" })
         {
             token.ThrowIfCancellationRequested();
             try
             {
                 // The 64-bit view is requested, so a 32-bit process still reads the native hive.
                 using var lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                using var userKey = lm.OpenSubKey(roots + sid, false);
+                using var userKey = lm.OpenSubKey(root + sid, false);
                 if (userKey is null) continue;
                 anyCurrentUserKey = true;
                 foreach (var name in userKey.GetValueNames())
