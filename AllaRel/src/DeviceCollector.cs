@@ -71,7 +71,7 @@ public static class DeviceCollector
                             rows.Add(new("devices", "usbstor-history",
                                 string.IsNullOrWhiteSpace(friendly) ? CollectorSupport.Trim(child, 260) : friendly,
                                 $"USBSTOR\\{CollectorSupport.Trim(child)}\\{CollectorSupport.Trim(instance)}. Описание: {description}; класс: {klass}; служба: {service}. Запись установки устройства, не доказательство текущего подключения или использования; даты подключения не предполагаются.",
-                                $@"HKLM\{@"SYSTEM\CurrentControlSet\Enum\USBSTOR"}\{child}\{instance}"));
+                                $@"HKLM\SYSTEM\CurrentControlSet\Enum\USBSTOR\{child}\{instance}"));
                         }
                         catch (Exception error) when (CollectorSupport.IsReadError(error))
                         {

@@ -40,8 +40,8 @@ public static class DriveFileCollector
     {
         var full=ValidateRoot(root);
         // Validation runs on the caller's thread so bad input throws at once; the walk itself then
-        // runs on the thread pool with fixed limits passed positionally.
-        return Task.Run(()=>ScanTreeAsync(full,rules,new(500_000,100_000,50_000,5_000,4_000,20),progress,token));
+        // runs on the thread pool with the default limits.
+        return Task.Run(()=>ScanTreeAsync(full,rules,new DriveScanLimits(),progress,token));
     }
     internal static async Task<DriveScanResult> ScanTreeAsync(string root,Reports.AnalysisRules rules,DriveScanLimits limits,IProgress<ScanProgress>? progress,CancellationToken token)
     {

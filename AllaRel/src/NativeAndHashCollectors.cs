@@ -208,9 +208,8 @@ public static class BrowserKeywordCatalog
     public static bool TryWebUri(string value, out Uri? uri)
     {
         uri = null;
-        var ok = value.Length <= 16 * 1024 && Uri.TryCreate(value, UriKind.Absolute, out uri) &&
-                 uri.Scheme is "http" or "https" && uri.UserInfo.Length == 0 && !string.IsNullOrEmpty(uri.IdnHost);
-        return ok;
+        return value.Length <= 16 * 1024 && Uri.TryCreate(value, UriKind.Absolute, out uri) &&
+               uri.Scheme is "http" or "https" && uri.UserInfo.Length == 0 && !string.IsNullOrEmpty(uri.IdnHost);
     }
 
     /// <summary>

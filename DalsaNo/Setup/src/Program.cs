@@ -74,7 +74,7 @@ namespace DalsaNo {
             Button cancel = new Button { Left = 30, Top = 382, Width = 120, Height = 36, Text = "Отмена", DialogResult = DialogResult.Cancel };
             // Whether the manifest file exists in the root only switches the dialog text to update
             // wording; the same install delegate runs either way.
-            bool updating = File.Exists(Path.Combine(settings.Root, ".quaterix-install-manifest.json"));
+            bool updating = File.Exists(Path.Combine(settings.Root, InstallerCore.ManifestName));
             if (updating) {
                 Text = "Читчекер quaterix.com — обновление"; title.Text = "QUATERIX  /  ОБНОВЛЕНИЕ"; text.Text = "Обнаружена установленная версия. Она будет заменена новой в той же папке.\r\n\r\nОтчёты и настройки сохранятся. Ярлыки будут вести на новую версию. Удалять старую программу вручную не требуется. Закройте окно чекера перед обновлением.";
                 consent.Text = "Разрешаю заменить установленный чекер новой версией, сохранив отчёты и настройки."; button.Text = "Обновить";

@@ -67,7 +67,7 @@ namespace DalsaNo
                     if (!File.Exists(confirmPath) || File.ReadAllText(confirmPath) != installId + "|" + ticket) throw new InvalidDataException("Нет подтверждённого запроса удаления.");
                     // If the manifest has no entry for this name, ownedSelf is null and the next
                     // line throws, which ends as an exit code of 2.
-                    OwnedFile ownedSelf = current.Files.Find(delegate(OwnedFile f) { return f.Path == "QUATERIX-Checker-Uninstall.exe"; });
+                    OwnedFile ownedSelf = current.Files.Find(delegate(OwnedFile f) { return f.Path == InstallerCore.UninstallerName; });
                     if (InstallerCore.ShaFile(self) != ownedSelf.Sha256) throw new InvalidDataException("Файл удаления отличается от установленного.");
                     // Deleted before the wait, so the same id and ticket cannot start a second
                     // worker.
@@ -91,7 +91,7 @@ namespace DalsaNo
                 string root = Path.Combine(workersRoot, Guid.NewGuid().ToString("N"));
                 InstallerCore.CheckUnlinked(root);
                 Directory.CreateDirectory(root);
-                string helper = Path.Combine(root, "QUATERIX-Checker-Uninstall.exe");
+                string helper = Path.Combine(root, InstallerCore.UninstallerName);
                 // Overwrite is false, so an existing file at that path throws instead of being
                 // replaced.
                 File.Copy(Assembly.GetExecutingAssembly().Location, helper, false);
