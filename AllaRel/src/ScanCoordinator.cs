@@ -33,6 +33,15 @@ public static class ScanCoordinator
         HashSet<string> accountIds = [];
         InspectionReport? report = null;
         AllaRel.Reports.AnalysisRuleStore? store = null;
+        // Appends a step's findings and warnings. Steam account findings are kept once per Url:
+        // HashSet.Add returns false for a Url already seen.
+        void Merge(CollectionResult result)
+        {
+            foreach (var finding in result.Findings)
+                if (finding.Kind != "steam-account" || finding.Url == null || accountIds.Add(finding.Url))
+                    rows.Add(finding);
+            warnings.AddRange(result.Warnings);
+        }
         // Records the category, reports progress, awaits the collector and merges its output. Only
         // IO, access and invalid-operation failures become a per-category warning. Any other
         // exception, cancellation included, leaves RunCoreAsync and no report is produced.
@@ -41,11 +50,7 @@ public static class ScanCoordinator
             categories.Add(name); progress.Report(new ScanProgress(index, 14, name));
             try
             {
-                var result = await collect(token).ConfigureAwait(true);
-                foreach (var finding in result.Findings)
-                    if (finding.Kind != "steam-account" || finding.Url == null || accountIds.Add(finding.Url))
-                        rows.Add(finding);
-                warnings.AddRange(result.Warnings);
+                Merge(await collect(token).ConfigureAwait(true));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         { warnings.Add(name + ": источник временно недоступен или имеет неподдерживаемый формат; часть данных могла не попасть в отчёт."); }
@@ -113,15 +118,8 @@ public static class ScanCoordinator
         var steamResult = await Task.Run(() =>
             SteamAccountsCollector.CollectFromInstallations(
                 driveScan.SteamInstallations, token, null)).ConfigureAwait(true);
-        // Uses the same keep rule and set as Collect, so an account found earlier is not added
-        // twice. HashSet.Add returns false for a Url already seen.
-        foreach (var finding in steamResult.Findings)
-        {
-            if (finding.Kind != "steam-account" || finding.Url == null
-                || accountIds.Add(finding.Url))
-                rows.Add(finding);
-        }
-        warnings.AddRange(steamResult.Warnings);
+        // Merged as Collect merges, so an account found earlier is not added twice.
+        Merge(steamResult);
         await Collect("История браузеров", 13, t => BrowserCollector.CollectAsync(t));
         // Reached only when no step has thrown, so a returned live report always has completed set
         // to true.
